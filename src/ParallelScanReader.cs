@@ -112,11 +112,6 @@ public class ParallelScanReader : IDisposable {
 		result.BasePeakIntensity = scanStats.BasePeakIntensity;
 		result.BasePeakMass = scanStats.BasePeakMass;
 
-		// Check if this is a centroid scan
-		if (scanStats.IsCentroidScan && centroid == false) {
-			throw new InvalidOperationException("No profile data available for centroid scans");
-		}
-
 		// Handle centroid vs profile data
 		if (!scanStats.IsCentroidScan && (centroid == true)) {
 			// Return centroid peak list for profile data

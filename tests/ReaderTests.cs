@@ -67,7 +67,8 @@ public class ReaderTests {
 		var scans = reader.FetchScans(new[] { 9, 2, 1 }, centroid: false);
 		Assert.Equal(new[] { 1, 2, 9 }, scans.Select(s => s.ScanNumber));
 		Assert.Equal(3, scans[0].Masses.Length);
-		Assert.All(scans[1..], s => Assert.True(s.Masses.Length == 0 && s.RetentionTime == 0));
+		Assert.Equal(new[] { 150.1, 262.6 }, scans[1].Masses);
+		Assert.True(scans[2].Masses.Length == 0 && scans[2].RetentionTime == 0);
 	}
 
 	[Fact]
